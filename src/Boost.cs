@@ -61,6 +61,13 @@ namespace GitHubBoost {
         /// </summary>
         public static readonly string HostsPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), @"drivers\etc\hosts");
 
+        // 环境变量（以 ; 分隔）设置且不为空时替换内置列表；未设置时用内置列表
+        private static string[] Setting(string name, string[] builtIn) {
+            string v = Environment.GetEnvironmentVariable(name);
+            if (string.IsNullOrEmpty(v)) return builtIn;
+            return v.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries);
+        }
+
         // 需要加速的 GitHub 域名
         public static readonly string[] Targets = new string[] {
             "github.com",
@@ -75,26 +82,26 @@ namespace GitHubBoost {
         };
 
         // 兜底候选池 A：github.com / avatars / api 系列
-        private static readonly string[] PoolGithub = new string[] {
+        private static readonly string[] PoolGithub = Setting("GITHUBBOOST_POOL_GITHUB", new string[] {
             "140.82.112.3", "140.82.113.3", "140.82.114.3", "140.82.116.3", "140.82.121.3",
             "20.205.243.166", "20.205.243.168", "20.27.177.113", "20.247.166.65", "20.6.7.17"
-        };
+        });
         // 兜底候选池 B：raw / objects / assets
-        private static readonly string[] PoolContent = new string[] {
+        private static readonly string[] PoolContent = Setting("GITHUBBOOST_POOL_CONTENT", new string[] {
             "185.199.108.133", "185.199.109.133", "185.199.110.133", "185.199.111.133",
             "185.199.108.215", "185.199.109.215", "185.199.110.215", "185.199.111.215"
-        };
+        });
 
         /// <summary>
         /// Each template takes the domain as {0} and asks for type 1 (A) records as JSON; Dns tries
         /// them in this order and stops early once it has enough addresses.
         /// </summary>
-        private static readonly string[] DohTemplates = new string[] {
+        private static readonly string[] DohTemplates = Setting("GITHUBBOOST_DOH", new string[] {
             "https://dns.alidns.com/resolve?name={0}&type=1",
             "https://doh.pub/dns-query?name={0}&type=1",
             "https://223.5.5.5/resolve?name={0}&type=1",
             "https://1.1.1.1/dns-query?name={0}&type=1"
-        };
+        });
 
         private static readonly string[] CertWhitelist = new string[] {
             "dns.alidns.com", "doh.pub", "223.5.5.5", "1.1.1.1", "cloudflare-dns.com", "dns.google"
