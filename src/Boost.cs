@@ -512,6 +512,9 @@ namespace GitHubBoost {
                     outLines.Add(line);
                 }
             }
+            // Trailing blank lines (the split's last empty element, the blank line before the block)
+            // are dropped as in ApplyHosts, since WriteLines ends the file with its own CRLF.
+            while (outLines.Count > 0 && outLines[outLines.Count - 1].Trim().Length == 0) outLines.RemoveAt(outLines.Count - 1);
             WriteLines(HostsPath, outLines, enc);
             FlushDns();
             return "已移除 GitHubBoost 规则块，并还原 " + restored + " 条原有映射";

@@ -76,6 +76,9 @@ namespace GitHubBoost.Tests {
             Assert.Contains("140.82.112.3 github.com", lines);
             Assert.DoesNotContain(Core.BeginMark, lines);
             Assert.DoesNotContain("127.0.1.1        github.com", lines);
+            // 再恢复一次，文件不再变化（不会多出空行）
+            Core.RestoreHosts(out backup);
+            Assert.Equal("127.0.0.1 localhost\r\n140.82.112.3 github.com\r\n", File.ReadAllText(Core.HostsPath));
         }
 
         [Fact]
