@@ -584,7 +584,7 @@ namespace GitHubBoost {
         private Button btnTest;
         private Button btnRestore;
         private Button btnOpen;
-        private Button btnBackup;
+        private Button btnHostsDir;
         private ListView lv;
         private TextBox txtLog;
         private ToolStripStatusLabel status;
@@ -645,13 +645,13 @@ namespace GitHubBoost {
             btnOpen.Click += new EventHandler(delegate { OpenUrl("https://github.com"); });
             topPanel.Controls.Add(btnOpen);
 
-            btnBackup = MakeButton("hosts 所在目录", 474, 32, 130);
-            btnBackup.Click += new EventHandler(delegate {
+            btnHostsDir = MakeButton("hosts 所在目录", 474, 32, 130);
+            btnHostsDir.Click += new EventHandler(delegate {
                 try {
                     Process.Start("explorer.exe", Path.GetDirectoryName(Core.HostsPath));
                 } catch (Exception ex) { Log("打开目录失败：" + ex.Message); }
             });
-            topPanel.Controls.Add(btnBackup);
+            topPanel.Controls.Add(btnHostsDir);
 
             var tip = new Label();
             tip.Text = "原理：用 DoH 解析 GitHub 各域名 → 并发实测 TCP+TLS+HTTP 往返耗时 → 把最快且证书匹配的 IP 写入 hosts 并刷新 DNS 缓存。首次使用会请求管理员权限。";
