@@ -364,14 +364,14 @@ namespace GitHubBoost {
         public static string[] ReadLines(string path, out Encoding enc) {
             byte[] raw = File.ReadAllBytes(path);
             string text = null;
-            Encoding detected = new System.Text.UTF8Encoding(true);
+            Encoding withBom = new System.Text.UTF8Encoding(true);
             Encoding noBom = new System.Text.UTF8Encoding(false);
             enc = noBom;
             // EF BB BF is the UTF-8 byte order mark; it is skipped for decoding and remembered so
             // writing keeps it.
             if (raw.Length >= 3 && raw[0] == 0xEF && raw[1] == 0xBB && raw[2] == 0xBF) {
-                text = detected.GetString(raw, 3, raw.Length - 3);
-                enc = detected;
+                text = withBom.GetString(raw, 3, raw.Length - 3);
+                enc = withBom;
             } else {
                 try {
                     // throwOnInvalidBytes makes any non-UTF-8 byte throw, which selects the
