@@ -725,7 +725,7 @@ namespace GitHubBoost {
             try {
                 // BeginInvoke queues the call without waiting, so worker threads never block on
                 // the UI; calls from one thread run in the order they were made.
-                if (InvokeRequired) { BeginInvoke((Delegate)d); }
+                if (InvokeRequired) { BeginInvoke(d); }
                 else { d(); }
             } catch { }
         }
